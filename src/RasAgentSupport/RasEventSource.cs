@@ -8,6 +8,7 @@
 namespace RasAgentSupport
 {
   using System;
+  using System.Collections.Generic;
   using System.Threading;
 
   using Fendavel.MInfraIS2;
@@ -65,6 +66,66 @@ namespace RasAgentSupport
     internal RasEventSource(IScanHost parent) 
     {
       this.agentSession = parent;
+    }
+
+    /// <summary>
+    /// The monitor, run by the caller thread: raises the entries of every phonebook at the start
+    /// and on a refresh, and the connections after every wake-up, until abort or the scan stops.
+    /// </summary>
+    internal void MonitorRas()
+    {
+      // In RasScannerMsg order, so the index that WaitAny returns is the message.
+      this.wantNewData = new AutoResetEvent[]
+      {
+        this.agentSession.GetAbortSignal(),
+        this.agentSession.GetConnectionSignal(),
+        this.agentSession.GetRefreshSignal()
+      };
+
+      this.ReadEntries();
+      int phase = 0;
+
+      while (true)
+      {
+        int index = WaitHandle.WaitAny(this.wantNewData, this.delay[phase]);
+        RasScannerMsg msg = index == WaitHandle.WaitTimeout ? RasScannerMsg.NoMsg : (RasScannerMsg)index;
+
+        if (msg == RasScannerMsg.Abort ||
+          this.agentSession.GetScanState() != (int)AgentState.AS_RUNNING)
+        {
+          return;
+        }
+
+        // Each time-out steps to a longer delay; a message goes back to the first.
+        phase = msg == RasScannerMsg.NoMsg ? Math.Min(phase + 1, this.delay.Length - 1) : 0;
+
+        if (msg == RasScannerMsg.ForceRefresh)
+        {
+          this.ReadEntries();
+        }
+
+        this.connection?.Invoke(this, new RasConnectionEventArgs(RasConnEx.GetConnections()));
+      }
+    }
+
+    /// <summary>
+    /// Raises one entry list of all phonebooks; an unreadable one raises an error instead.
+    /// </summary>
+    private void ReadEntries()
+    {
+      var entries = new List<RasEntryEx>();
+      Dictionary<string, string> phonebooks = this.agentSession.GetPhonebookSnapshot();
+
+      foreach (string phonebook in (IEnumerable<string>)phonebooks?.Values ?? new string[0])
+      {
+        RasError error = RasEntryEx.GetEntries(phonebook, entries);
+        if (error != null)
+        {
+          this.fail?.Invoke(this, new RasErrorEventArgs(error));
+        }
+      }
+
+      this.entry?.Invoke(this, new RasEntryEventArgs(entries.ToArray()));
     }
 
     #region helpers
