@@ -149,7 +149,7 @@ namespace RasAgentSupport
           // first subscriber needs no special case.
           GenericEventHandler<RasErrorEventArgs> newHandler = (GenericEventHandler<RasErrorEventArgs>)Delegate.Combine(assumedValue, value);
           handler = Interlocked.CompareExchange(ref this.fail, newHandler, assumedValue);
-        } while (handler != assumedValue);
+        } while ((object)handler != assumedValue);
       }
 
       remove
@@ -165,11 +165,11 @@ namespace RasAgentSupport
             assumedValue,
             value);
 
-          // CompareExchange returns the field's previous value; equality with the assumed value
+          // CompareExchange returns the field's previous value; identity with the assumed value
           // means the swap happened and the loop can end.
           handler = Interlocked.CompareExchange(ref this.fail, newHandler, assumedValue);
 
-          if (handler == assumedValue)
+          if ((object)handler == assumedValue)
           {
             break;
           }
@@ -234,7 +234,7 @@ namespace RasAgentSupport
           // delegate.
           handler = Interlocked.CompareExchange(ref this.connection, newHandler, assumedValue);
 
-          if (handler == assumedValue)
+          if ((object)handler == assumedValue)
           {
             break;
           }
