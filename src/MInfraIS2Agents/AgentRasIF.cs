@@ -310,55 +310,41 @@ namespace MInfraIS2Agents
 
     public AgentReturn SetPhonebookList(Dictionary<string, string> phonebookList)
     {
-      // PASS is only an initial value; the method either returns the worker's result or rethrows,
-      // so the same holds for AddPhonebook and RemovePhonebook.
-      AgentReturn ret = AgentReturn.PASS;
-
       try
       {
-        ret = this.agentRas.SetPhonebookList(phonebookList);
+        return this.agentRas.SetPhonebookList(phonebookList);
       }
       catch (Exception ex)
       {
         this.TraceException(ex, "SetPhonebookList()");
         throw;
       }
-
-      return ret;
     }
 
     public AgentReturn AddPhonebook(string user, string phonebook)
     {
-      AgentReturn ret = AgentReturn.PASS;
-
       try
       {
-        ret = this.agentRas.AddPhonebook(user, phonebook);
+        return this.agentRas.AddPhonebook(user, phonebook);
       }
       catch (Exception ex)
       {
         this.TraceException(ex, "AddPhonebook()");
         throw;
       }
-
-      return ret;
     }
 
     public AgentReturn RemovePhonebook(string user, string phonebook)
     {
-      AgentReturn ret = AgentReturn.PASS;
-
       try
       {
-        ret = this.agentRas.RemovePhonebook(user, phonebook);
+        return this.agentRas.RemovePhonebook(user, phonebook);
       }
       catch (Exception ex)
       {
         this.TraceException(ex, "RemovePhonebook()");
         throw;
       }
-
-      return ret;
     }
 
     public AgentReturn StartRasScan(
