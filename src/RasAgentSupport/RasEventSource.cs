@@ -213,7 +213,7 @@ namespace RasAgentSupport
             value);
 
           handler = Interlocked.CompareExchange(ref this.entry, newHandler, assumedValue);
-        } while ((object)handler != (object)assumedValue);
+        } while ((object)handler != assumedValue);
       }
     }
 
@@ -253,7 +253,7 @@ namespace RasAgentSupport
             value);
 
           handler = Interlocked.CompareExchange(ref this.connection, newHandler, assumedValue);
-        } while ((object)handler != (object)assumedValue);
+        } while ((object)handler != assumedValue);
       }
     }
 
