@@ -38,7 +38,7 @@ namespace MInfraIS2Agents
     /// Created in the constructor and set to null by OnDispose; only GetAlive and OnDispose check
     /// it for null, so the other operations expect to run before disposal.
     /// </summary>
-    private RasScanWorker agentRas;
+    private RasScanWorker scanWorker;
     /// <summary>
     /// Initializes a new instance of the <see cref="AgentRasIF"/> class.
     /// </summary>
@@ -48,7 +48,7 @@ namespace MInfraIS2Agents
       // Passing this lets the worker's constructor read the session ID and callback instance and
       // set capabilities and abort timeout on this agent, so the base constructor must already
       // have run.
-      this.agentRas = new RasScanWorker(this);
+      this.scanWorker = new RasScanWorker(this);
     }
 
     /// <summary>
@@ -83,12 +83,12 @@ namespace MInfraIS2Agents
       }
 
       // Because the field is cleared right after, a second OnDispose finds null and does nothing.
-      if (this.agentRas != null)
+      if (this.scanWorker != null)
       {
-        this.agentRas.Dispose();
+        this.scanWorker.Dispose();
       }
 
-      this.agentRas = null;
+      this.scanWorker = null;
     }
 
     /// <summary>
@@ -107,9 +107,9 @@ namespace MInfraIS2Agents
       // disposal the base record is returned unchanged.
       StateChange data = base.GetAlive(WithCallback);
 
-      if (this.agentRas != null)
+      if (this.scanWorker != null)
       {
-        data = this.agentRas.GetAlive(data);
+        data = this.scanWorker.GetAlive(data);
       }
 
       return data;
@@ -127,7 +127,7 @@ namespace MInfraIS2Agents
 
       try
       {
-        this.agentRas.ChangePrio(prio);
+        this.scanWorker.ChangePrio(prio);
       }
       catch (Exception ex)
       {
@@ -144,7 +144,7 @@ namespace MInfraIS2Agents
 
       try
       {
-        return this.agentRas.GetFootprintTable(label);
+        return this.scanWorker.GetFootprintTable(label);
       }
       catch (Exception ex)
       {
@@ -177,7 +177,7 @@ namespace MInfraIS2Agents
 
       try
       {
-        return this.agentRas.Init();
+        return this.scanWorker.Init();
       }
       catch (Exception ex)
       {
@@ -202,7 +202,7 @@ namespace MInfraIS2Agents
       {
         try
         {
-          return this.agentRas.Cleanup();
+          return this.scanWorker.Cleanup();
         }
         catch (Exception ex)
         {
@@ -232,7 +232,7 @@ namespace MInfraIS2Agents
       {
         try
         {
-          return this.agentRas.Pause();
+          return this.scanWorker.Pause();
         }
         catch (Exception ex)
         {
@@ -262,7 +262,7 @@ namespace MInfraIS2Agents
       {
         try
         {
-          return this.agentRas.Resume();
+          return this.scanWorker.Resume();
         }
         catch (Exception ex)
         {
@@ -292,7 +292,7 @@ namespace MInfraIS2Agents
       {
         try
         {
-          return this.agentRas.Abort();
+          return this.scanWorker.Abort();
         }
         catch (Exception ex)
         {
@@ -312,7 +312,7 @@ namespace MInfraIS2Agents
     {
       try
       {
-        return this.agentRas.SetPhonebookList(phonebookList);
+        return this.scanWorker.SetPhonebookList(phonebookList);
       }
       catch (Exception ex)
       {
@@ -325,7 +325,7 @@ namespace MInfraIS2Agents
     {
       try
       {
-        return this.agentRas.AddPhonebook(user, phonebook);
+        return this.scanWorker.AddPhonebook(user, phonebook);
       }
       catch (Exception ex)
       {
@@ -338,7 +338,7 @@ namespace MInfraIS2Agents
     {
       try
       {
-        return this.agentRas.RemovePhonebook(user, phonebook);
+        return this.scanWorker.RemovePhonebook(user, phonebook);
       }
       catch (Exception ex)
       {
@@ -363,7 +363,7 @@ namespace MInfraIS2Agents
 
         try
         {
-          return this.agentRas.StartRasScan(prio, phonebookList, customDllPathsTOSw, customDllPathTOSwAD);
+          return this.scanWorker.StartRasScan(prio, phonebookList, customDllPathsTOSw, customDllPathTOSwAD);
         }
         catch (Exception ex)
         {
@@ -384,7 +384,7 @@ namespace MInfraIS2Agents
       try
       {
         // No state check or AddCallback runs here; the entry name goes to the worker as given.
-        this.agentRas.ForceRefresh(RasEntryName);
+        this.scanWorker.ForceRefresh(RasEntryName);
       }
       catch (Exception ex)
       {
